@@ -233,7 +233,7 @@ public class JustCauseEject : Script
             {
                 explodeVehicle(vehicleToExplode);
             }
-            if (explodeOnImpact)
+            if (explodeOnImpact && !vehicleExploded)
             {
                 // Impact checks only run while the last stored speed is above minimumSpeed. Once
                 // the vehicle slows below it, the stored values stop updating and the stop rule
