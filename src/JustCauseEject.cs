@@ -277,9 +277,7 @@ public class JustCauseEject : Script
         keyEject = (Keys)Enum.Parse(typeof(Keys), rows[1].Split('\n')[0]);
         keyExplode = (Keys)Enum.Parse(typeof(Keys), rows[2].Split('\n')[0]);
         keyJumpOnCar = (Keys)Enum.Parse(typeof(Keys), rows[3].Split('\n')[0]);
-        // Parsed as an integer although the field is a float, so a fractional value such as "16.5"
-        // throws a FormatException instead of being rounded.
-        uPushForce = Convert.ToInt32(rows[4].Split('\n')[0]);
+        uPushForce = (float)Convert.ToDouble(rows[4].Split('\n')[0]);
         explodeOnStop = Convert.ToBoolean(rows[5].Split('\n')[0]);
         explodeWithKey = Convert.ToBoolean(rows[6].Split('\n')[0]);
         explodeOnImpact = Convert.ToBoolean(rows[7].Split('\n')[0]);
@@ -424,9 +422,9 @@ public class JustCauseEject : Script
         Vehicle vePlayer = null;
         if (player.IsInVehicle() && player.IsOnBike)
         {
+            vePlayer = player.CurrentVehicle;
             player.Position = new Vector3(player.Position.X + player.UpVector.X, player.Position.Y + player.UpVector.Y, player.Position.Z + player.UpVector.Z);
             Script.Wait(20);
-            vePlayer = player.CurrentVehicle;
         }
         else
         {
@@ -494,8 +492,6 @@ public class JustCauseEject : Script
         vehicleToExplode = vePlayer;
         vehicleExploded = false;
         isOnTop = false;
-        // vePlayer stays null when the player was neither on a bike nor standing on any vehicle,
-        // and reading Speed from it would then throw.
         vehicleSpeed = vePlayer.Speed;
         vehicleZ = vePlayer.Velocity.Z;
         if (vehicle != null && Function.Call<bool>(Hash.DOES_ENTITY_EXIST, vehicle)) vehicleUnderPlayer = vehicle;

@@ -45,11 +45,12 @@ public class JustCauseEjectTests
     [Fact]
     public void SettingsAreReadInTheirOrderWithFractionalNumbers()
     {
-        StartWith("EjectKey=Z", "MinimumSpeed=30.5");
+        StartWith("EjectKey=Z", "UpwardPushForce=16.5", "MinimumSpeed=30.5");
         Run("X", "Z");
         Assert.True(Player.IsInVehicle());
         Run("speed=31", "Z");
         Assert.False(Player.IsInVehicle());
+        Assert.Equal(33f, Player.Velocity.Z);
     }
 
     [Fact]
@@ -139,6 +140,17 @@ public class JustCauseEjectTests
         Run("E");
         Assert.True(Program.Car.IsDead);
         Assert.False(Program.OtherCar.IsDead);
+    }
+
+    [Fact]
+    public void JumpFromABikeToACarLeavesTheBikeToExplode()
+    {
+        Program.Start();
+        Program.Car.Model = new Model(ModelKind.Bike);
+        Run("C");
+        Assert.True(IsOn(Program.OtherCar));
+        Run("E");
+        Assert.True(Program.Car.IsDead);
     }
 
     [Fact]
