@@ -75,7 +75,7 @@ public class JustCauseEject : Script
         if (Function.Call<int>(Hash.GET_PED_PARACHUTE_STATE, player) == 2)
         {
             Entity prop = Function.Call<Entity>(Hash.GET_CLOSEST_OBJECT_OF_TYPE, player.Position.X, player.Position.Y, player.Position.Z, 10f, Function.Call<int>(Hash.GET_HASH_KEY, "p_parachute1_sp_s"), 0, 0, 1);
-            if (Game.IsControlPressed(0, GTA.Control.Sprint))
+            if (Game.IsControlPressed(0, GTA.Control.Sprint) && parachuteThrusters)
             {
                 // Smoke puffs are spawned only every 20th tick while thrusting, one on each side
                 // of the canopy at local X ±1, to limit the number of particle effects.
@@ -516,7 +516,7 @@ public class JustCauseEject : Script
         // The ped is lifted 3 units before the force and parachute task so it clears the roof or
         // frame.
         player.Position = new Vector3(player.Position.X, player.Position.Y, player.Position.Z + 3);
-        if ((isOnTop && !vehicle.IsSeatFree( VehicleSeat.Driver)) && explodeWithKey)
+        if ((!isOnTop || vehicle.IsSeatFree( VehicleSeat.Driver)) && explodeWithKey)
             UI.ShowSubtitle("Press \"" + keyExplode + "\" to explode vehicle.", 3000);
         // Proofs are switched on only for the moment the parachute is deployed and switched off
         // right after.

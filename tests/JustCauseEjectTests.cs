@@ -65,6 +65,7 @@ public class JustCauseEjectTests
         Assert.Equal(1, Player.ParachuteState);
         Assert.Contains("TASK_PARACHUTE_TO_TARGET 0 0 3", Player.Calls);
         Assert.Equal(10f, Player.Canopy.Velocity.Z);
+        Assert.Contains("Press \"E\" to explode vehicle.", UI.Subtitles);
         Run("E");
         Assert.True(Program.Car.IsDead);
         Assert.Single(World.Explosions);
@@ -78,6 +79,7 @@ public class JustCauseEjectTests
         Assert.False(IsOn(Program.OtherCar));
         Assert.Equal(1, Player.ParachuteState);
         Assert.False(Program.OtherCar.IsDoorOpen(VehicleDoor.FrontLeftDoor));
+        Assert.DoesNotContain("Press \"E\" to explode vehicle.", UI.Subtitles);
         Run("E");
         Assert.False(Program.OtherCar.IsDead);
         Assert.Empty(World.Explosions);
@@ -211,6 +213,16 @@ public class JustCauseEjectTests
         Assert.Equal("SET_PED_PARACHUTE_TASK_THRUST 2.5", Player.Calls.Last(c => c.StartsWith("SET_PED_PARACHUTE_TASK_THRUST")));
         Assert.Equal(2, Player.Canopy.Calls.Count(c => c.StartsWith("START_PARTICLE_FX_NON_LOOPED_ON_ENTITY")));
         Game.ControlsDown.Clear();
+        Run("1");
+        Assert.Equal("SET_PED_PARACHUTE_TASK_THRUST 0", Player.Calls.Last());
+    }
+
+    [Fact]
+    public void SprintDoesNotThrustWithThrustersOff()
+    {
+        StartWith("ParachuteThrusters=false");
+        Run("X", "state=2");
+        Game.ControlsDown.Add(GTA.Control.Sprint);
         Run("1");
         Assert.Equal("SET_PED_PARACHUTE_TASK_THRUST 0", Player.Calls.Last());
     }
