@@ -2,6 +2,7 @@
 // a world, creates JustCauseEject from its own folder, which holds JustCauseEject.ini, and runs the
 // steps named on its command line, e.g. `C C E 5 speed=0 state=2 VehicleExit`.
 using System;
+using System.Globalization;
 using System.Windows.Forms;
 using GTA;
 using GTA.Math;
@@ -48,7 +49,7 @@ public static class Program
         GTA.Control control;
         Keys key;
         if (step.StartsWith("speed="))
-            Car.Velocity = Vector3.Multiply(JustCauseEject.RotationToDirection(Car.Rotation), float.Parse(step.Substring(6)));
+            Car.Velocity = Vector3.Multiply(JustCauseEject.RotationToDirection(Car.Rotation), float.Parse(step.Substring(6), CultureInfo.InvariantCulture));
         else if (step.StartsWith("state="))
             Game.Player.Character.ParachuteState = int.Parse(step.Substring(6));
         else if (int.TryParse(step, out frames))

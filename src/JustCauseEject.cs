@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using GTA;
 using GTA.Math;
@@ -277,13 +278,13 @@ public class JustCauseEject : Script
         keyEject = (Keys)Enum.Parse(typeof(Keys), rows[1].Split('\n')[0]);
         keyExplode = (Keys)Enum.Parse(typeof(Keys), rows[2].Split('\n')[0]);
         keyJumpOnCar = (Keys)Enum.Parse(typeof(Keys), rows[3].Split('\n')[0]);
-        uPushForce = (float)Convert.ToDouble(rows[4].Split('\n')[0]);
+        uPushForce = (float)Convert.ToDouble(rows[4].Split('\n')[0], CultureInfo.InvariantCulture);
         explodeOnStop = Convert.ToBoolean(rows[5].Split('\n')[0]);
         explodeWithKey = Convert.ToBoolean(rows[6].Split('\n')[0]);
         explodeOnImpact = Convert.ToBoolean(rows[7].Split('\n')[0]);
-        minimumSpeed = (float)Convert.ToDouble(rows[8].Split('\n')[0]);
-        distanceToJump = (float)Convert.ToDouble(rows[9].Split('\n')[0]);
-        parachuteBoost = (float)Convert.ToDouble(rows[10].Split('\n')[0]);
+        minimumSpeed = (float)Convert.ToDouble(rows[8].Split('\n')[0], CultureInfo.InvariantCulture);
+        distanceToJump = (float)Convert.ToDouble(rows[9].Split('\n')[0], CultureInfo.InvariantCulture);
+        parachuteBoost = (float)Convert.ToDouble(rows[10].Split('\n')[0], CultureInfo.InvariantCulture);
         infiniteParachutes = Convert.ToBoolean(rows[11].Split('\n')[0]);
         parachuteThrusters = Convert.ToBoolean(rows[12].Split('\n')[0]);
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -51,6 +52,20 @@ public class JustCauseEjectTests
         Run("speed=31", "Z");
         Assert.False(Player.IsInVehicle());
         Assert.Equal(33f, Player.Velocity.Z);
+
+        // A locale with a decimal comma reads the same file alike.
+        CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            StartWith("MinimumSpeed=30.5");
+        }
+        finally
+        {
+            Thread.CurrentThread.CurrentCulture = culture;
+        }
+        Run("speed=31", "X");
+        Assert.False(Player.IsInVehicle());
     }
 
     [Fact]
