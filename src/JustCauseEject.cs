@@ -23,7 +23,7 @@ public class JustCauseEject : Script
 
     bool parachuteThrusters = true;
 
-    float uPushForce = 16f;
+    float upwardPushForce = 16f;
 
     float minimumSpeed = 20;
 
@@ -278,7 +278,7 @@ public class JustCauseEject : Script
         keyEject = (Keys)Enum.Parse(typeof(Keys), rows[1].Split('\n')[0]);
         keyExplode = (Keys)Enum.Parse(typeof(Keys), rows[2].Split('\n')[0]);
         keyJumpOnCar = (Keys)Enum.Parse(typeof(Keys), rows[3].Split('\n')[0]);
-        uPushForce = (float)Convert.ToDouble(rows[4].Split('\n')[0], CultureInfo.InvariantCulture);
+        upwardPushForce = (float)Convert.ToDouble(rows[4].Split('\n')[0], CultureInfo.InvariantCulture);
         explodeOnStop = Convert.ToBoolean(rows[5].Split('\n')[0]);
         explodeWithKey = Convert.ToBoolean(rows[6].Split('\n')[0]);
         explodeOnImpact = Convert.ToBoolean(rows[7].Split('\n')[0]);
@@ -523,14 +523,14 @@ public class JustCauseEject : Script
         // right after.
         Function.Call(Hash.SET_ENTITY_PROOFS, player, false, true, true, false, false, false, false, false);
         player.CanRagdoll = true;
-        player.ApplyForceRelative(new Vector3(0, 0, uPushForce));
+        player.ApplyForceRelative(new Vector3(0, 0, upwardPushForce));
         player.Task.UseParachute();
         Function.Call(Hash.SET_ENTITY_PROOFS, player, false, false, false, false, false, false, false, false);
         Vector3 ppp = new Vector3(player.Position.X, player.Position.Y, player.Position.Z);
         // The parachute target is the ped's current position, so it steers toward the point of
         // ejection.
         Function.Call(Hash.TASK_PARACHUTE_TO_TARGET, player, ppp.X, ppp.Y, ppp.Z);
-        player.ApplyForceRelative(new Vector3(0, 0, uPushForce));
+        player.ApplyForceRelative(new Vector3(0, 0, upwardPushForce));
         vehicleToExplode = vehicle;
         vehicleExploded = false;
         this.isOnTop = isOnTop;
