@@ -41,7 +41,7 @@ public class JustCauseEject : Script
 
     int counter = 0;
 
-    DateTime timeSpan = new DateTime(0);
+    DateTime exitPressTime = new DateTime(0);
 
     bool isOnTop;
 
@@ -115,13 +115,13 @@ public class JustCauseEject : Script
         // The press time is only recorded while seated, so a release after getting out never
         // matches an old timestamp from a previous vehicle.
         if (Game.IsControlJustPressed(0, GTA.Control.VehicleExit) && player.IsInVehicle())
-            timeSpan = DateTime.Now;
+            exitPressTime = DateTime.Now;
         if (Game.IsControlJustReleased(0, GTA.Control.VehicleExit) && player.IsInVehicle())
         {
             // Only a press and release within 1000 ms counts as a jump-out. A longer hold falls
             // through to the game's own exit, which keeps a normal exit working on the same
             // control.
-            if (DateTime.Now.Subtract(timeSpan).TotalMilliseconds <= 1000)
+            if (DateTime.Now.Subtract(exitPressTime).TotalMilliseconds <= 1000)
                 jumpOutOfCar();
         }
         string display = "";
