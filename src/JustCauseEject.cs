@@ -154,13 +154,13 @@ public class JustCauseEject : Script
                 }
                 else
                 {
-                    Vector3 sop = new Vector3(player.Position.X, player.Position.Y, 0.0f);
+                    Vector3 flatPlayerPosition = new Vector3(player.Position.X, player.Position.Y, 0.0f);
                     Ped pedOnSeat = vehicleUnderPlayer.GetPedOnSeat(VehicleSeat.Driver);
-                    Vector3 pod = new Vector3(pedOnSeat.Position.X, pedOnSeat.Position.Y, 0.0f);
+                    Vector3 flatDriverPosition = new Vector3(pedOnSeat.Position.X, pedOnSeat.Position.Y, 0.0f);
                     // The distance is measured in the horizontal plane only (Z set to 0), so
                     // stealing is offered only when the player stands within 1 unit of a point
                     // directly above the driver.
-                    if (pod.DistanceTo(sop) <= 1.0f)
+                    if (flatDriverPosition.DistanceTo(flatPlayerPosition) <= 1.0f)
                     {
                         if (display.Length == 0) display = "Press enter vehicle key to steal vehicle";
                         else display += "      Press enter vehicle key to steal vehicle";
