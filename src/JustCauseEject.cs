@@ -526,10 +526,9 @@ public class JustCauseEject : Script
         player.ApplyForceRelative(new Vector3(0, 0, upwardPushForce));
         player.Task.UseParachute();
         Function.Call(Hash.SET_ENTITY_PROOFS, player, false, false, false, false, false, false, false, false);
-        Vector3 ppp = new Vector3(player.Position.X, player.Position.Y, player.Position.Z);
         // The parachute target is the ped's current position, so it steers toward the point of
         // ejection.
-        Function.Call(Hash.TASK_PARACHUTE_TO_TARGET, player, ppp.X, ppp.Y, ppp.Z);
+        Function.Call(Hash.TASK_PARACHUTE_TO_TARGET, player, player.Position.X, player.Position.Y, player.Position.Z);
         player.ApplyForceRelative(new Vector3(0, 0, upwardPushForce));
         vehicleToExplode = vehicle;
         vehicleExploded = false;
